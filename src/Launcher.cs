@@ -269,9 +269,9 @@ class Launcher : Form
             psi.WorkingDirectory = root;
             Process.Start(psi);
         }
-        catch (Exception ex) { Ui(delegate { MessageBox.Show(this, "Nie mozna uruchomic gry:\n" + ex.Message, "MiroLin.com"); }); Thread.Sleep(3000); }
-        // The form closes whether or not the game started. On failure the 3 s sleep leaves the
-        // message box on screen first.
+        catch (Exception ex) { try { Invoke((Action)delegate { MessageBox.Show(this, "Nie mozna uruchomic gry:\n" + ex.Message, "MiroLin.com"); }); } catch { } }
+        // The form closes whether or not the game started. On failure Invoke waits until the
+        // player dismisses the message box, so the box is never closed with the form.
         Ui(delegate { Close(); });
     }
 }
