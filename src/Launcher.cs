@@ -161,10 +161,10 @@ class Launcher : Form
             {
                 FileInfo fi = new FileInfo(dest);
                 string key = fi.Length + "|" + fi.LastWriteTimeUtc.Ticks;
-                string sha;
+                string cached;
                 // A cached hash is reused only when the size and last-write ticks both match the
                 // file on disk. Otherwise the file is hashed again.
-                if (cache.TryGetValue(e[2], out sha) && sha.StartsWith(key + "|")) cur = sha.Substring(key.Length + 1);
+                if (cache.TryGetValue(e[2], out cached) && cached.StartsWith(key + "|")) cur = cached.Substring(key.Length + 1);
                 else cur = Sha256File(dest);
                 // The new cache only holds files that exist now, so entries for deleted files drop
                 // out.
